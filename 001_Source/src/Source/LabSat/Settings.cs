@@ -1,0 +1,17 @@
+using System.Configuration;
+using System.ComponentModel;
+using System.Xml.Serialization;
+
+namespace Melmevo.LabSat {
+    internal sealed class Settings {
+
+        public Settings() {
+        }
+        
+        private void SettingChangingEventHandler(object sender, SettingChangingEventArgs e) {
+        }
+        
+        private void SettingsSavingEventHandler(object sender, CancelEventArgs e) {
+        }
+    }
+}
