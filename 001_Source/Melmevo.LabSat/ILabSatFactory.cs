@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Melmevo.LabSat
+{
+    public interface ILabSatFactory
+    {
+        IEnumerable<ILabSat> GetConnectedLabSats();
+    }
+}

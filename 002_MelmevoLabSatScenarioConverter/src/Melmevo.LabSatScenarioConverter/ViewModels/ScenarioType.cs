@@ -1,0 +1,9 @@
+namespace Melmevo.LabSatScenarioConverter.ViewModels
+{
+    public enum ScenarioType
+    {
+        LabSat1,
+        LabSat2,
+        LabSat3
+    }
+}
