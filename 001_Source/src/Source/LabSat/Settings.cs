@@ -2,8 +2,8 @@ using System.Configuration;
 using System.ComponentModel;
 using System.Xml.Serialization;
 
-namespace Melmevo.LabSat {
-    internal sealed class Settings {
+namespace Melmevo.LabSat.Properties {
+    internal sealed partial class Settings {
 
         public Settings() {
         }

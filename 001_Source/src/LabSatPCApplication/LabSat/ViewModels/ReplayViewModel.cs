@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using Caliburn.Micro;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls;
+using MessageBox = System.Windows.MessageBox;
 using NLog;
 using Melmevo.LabSat.Library;
 using Melmevo.LabSat.Model;
@@ -313,12 +313,12 @@ namespace Melmevo.LabSat.ViewModels
                                 {
                                     try
                                     {
-                                        if (scenario.ChannelMode == ChannelMode.ChannelASatelliteConfiguration && scenario.RecorderUserConfiguration.ChannelBBand == LS2GnssBand.NotValid)
+                                        if (scenario.ChannelMode == ChannelMode.ChannelASatelliteConfiguration && scenario.RecorderUserConfiguration.ChannelBBand == ChannelBand.NotValid)
                                         {
                                             scenario.RecorderUserConfiguration.ChannelBBand = scenario.RecorderUserConfiguration.ChannelABand;
                                         }
 
-                                        if (scenario.ChannelMode == ChannelMode.ChannelBSatelliteConfiguration && scenario.RecorderUserConfiguration.ChannelABand == LS2GnssBand.NotValid)
+                                        if (scenario.ChannelMode == ChannelMode.ChannelBSatelliteConfiguration && scenario.RecorderUserConfiguration.ChannelABand == ChannelBand.NotValid)
                                         {
                                             scenario.RecorderUserConfiguration.ChannelABand = scenario.RecorderUserConfiguration.ChannelBBand;
                                         }

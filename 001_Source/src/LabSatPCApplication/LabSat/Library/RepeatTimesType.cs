@@ -1,0 +1,9 @@
+namespace Melmevo.LabSat.Library
+{
+    public enum RepeatTimesType
+    {
+        None,
+        XTimes,
+        Indefinitely
+    }
+}

@@ -1,0 +1,9 @@
+namespace Melmevo.LabSat.Model
+{
+    public enum RecordLengthType
+    {
+        Indefinitely,
+        Time,
+        Size
+    }
+}
