@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Melmevo.LabSat.Plugins;
 using Melmevo.LabSat.UserControls;
 using Steema.TeeChart.WPF.Drawing;
 using Steema.TeeChart.WPF.Styles;
@@ -89,6 +90,62 @@ namespace Melmevo.LabSat.Views
                 case NotifyCollectionChangedAction.Move:
                     this._bufferHistory.Series[0].Clear();
                     break;
+            }
+        }
+
+        private IPluginManager PluginManager
+        {
+            get { return ((ActionViewModelBase)this.DataContext).PluginManager; }
+        }
+
+        private bool RecordPlugins
+        {
+            get { return this.DataContext is RecordViewModel; }
+        }
+
+        /// <summary>
+        /// Opens a plugin's expander when the plugin is among the expanded ones.
+        /// </summary>
+        protected void PluginLoaded(object sender, RoutedEventArgs e)
+        {
+            var expander = (Expander)sender;
+            var expanded = this.RecordPlugins ? this.PluginManager.ExpandedRecordPlugins : this.PluginManager.ExpandedReplayPlugins;
+            expander.IsExpanded = expanded.Contains(expander.DataContext);
+        }
+
+        protected void PluginExpanded(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource != sender)
+            {
+                return;
+            }
+
+            var plugin = (IPlugin)((Expander)sender).DataContext;
+            if (this.RecordPlugins)
+            {
+                this.PluginManager.ExpandRecordPlugin(plugin);
+            }
+            else
+            {
+                this.PluginManager.ExpandReplayPlugin(plugin);
+            }
+        }
+
+        protected void PluginCollapsed(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource != sender)
+            {
+                return;
+            }
+
+            var plugin = (IPlugin)((Expander)sender).DataContext;
+            if (this.RecordPlugins)
+            {
+                this.PluginManager.CollapseRecordPlugin(plugin);
+            }
+            else
+            {
+                this.PluginManager.CollapseReplayPlugin(plugin);
             }
         }
 
