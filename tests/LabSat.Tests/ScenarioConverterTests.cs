@@ -69,13 +69,17 @@ namespace LabSat.Tests
             Assert.Equal(new byte[] { 0x18, 0x18, 0x81, 0x81, 0x18, 0x81 }, output.Skip(32).Select(b => (byte)(b & 0x99)));
         }
 
-        [Fact]
-        public void BinToLs2AndBackGivesTheSamplesBack()
+        [Theory]
+        [InlineData(ScenarioType.LabSat2, "scenario.ls2")]
+        [InlineData(ScenarioType.LabSat3, "scenario/scenario_0000.LS3")]
+        public void BinToIqAndBackGivesTheSamplesBack(ScenarioType type, string file)
         {
             var samples = Samples(4096);
-            var ls2 = Path.Combine(Convert(WriteBin(samples), ScenarioType.LabSat2), "scenario.ls2");
+            var iq = Path.Combine(Convert(WriteBin(samples), type), file);
+            var source = iq.Replace(".LS3", ".ls3");
+            File.Move(iq, source);
 
-            var bin = File.ReadAllBytes(Path.Combine(Convert(ls2, ScenarioType.LabSat1), "scenario.bin"));
+            var bin = File.ReadAllBytes(Path.Combine(Convert(source, ScenarioType.LabSat1), Path.GetFileNameWithoutExtension(source) + ".bin"));
 
             // The 32-byte header is read as 16 samples ahead of the data.
             Assert.Equal(16 + samples.Length, bin.Length);

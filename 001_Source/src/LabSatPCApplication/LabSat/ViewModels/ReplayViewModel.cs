@@ -297,6 +297,7 @@ namespace Melmevo.LabSat.ViewModels
             set
             {
                 ShellViewModel.IsBusy = true;
+                _currentScenario = value; // read at once by Start, before the work below has run
                 ThreadPool.QueueUserWorkItem(
                     obj =>
                     {
