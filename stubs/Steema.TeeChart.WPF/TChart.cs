@@ -176,11 +176,6 @@ namespace Steema.TeeChart.WPF.Styles
 
         public Color Color { get; set; }
 
-        public IList<KeyValuePair<DateTime, double>> Points
-        {
-            get { return points; }
-        }
-
         public void Add(DateTime x, double y)
         {
             points.Add(new KeyValuePair<DateTime, double>(x, y));
