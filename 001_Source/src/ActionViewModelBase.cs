@@ -459,6 +459,7 @@ namespace Melmevo.LabSat.ViewModels
         {
             _currentScenario = null;
             _currentScenarioPath = null;
+            NotifyOfPropertyChange(string.Empty);
             if (_timer != null)
             {
                 _timer.Change(-1,-1);

@@ -331,8 +331,8 @@ namespace Melmevo.LabSat.ViewModels
                     {
                         this.ReplayViewModel.CurrentScenarioPath = scenarioPath;
                         this.ReplayViewModel.Repeat = repeat;
-                        this.ReplayViewModel.Start();
                         this.Replay();
+                        this.ReplayViewModel.Start();
                         handled = true;
                     }
                 }

@@ -117,7 +117,7 @@ namespace Caliburn.Micro
             }
 
             var viewType = type.Assembly.GetType(name);
-            if (viewType == null)
+            if (viewType == null || viewType == type || !typeof(FrameworkElement).IsAssignableFrom(viewType))
             {
                 return new TextBlock { Text = "Cannot find view for " + type };
             }

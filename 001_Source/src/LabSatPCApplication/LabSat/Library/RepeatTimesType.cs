@@ -2,8 +2,8 @@ namespace Melmevo.LabSat.Library
 {
     public enum RepeatTimesType
     {
-        None,
+        Indefinitely,
         XTimes,
-        Indefinitely
+        None
     }
 }
