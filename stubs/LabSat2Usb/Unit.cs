@@ -14,6 +14,7 @@ namespace LabSat2Usb
         byte[] configuration = { 1, 1, 0, 1, 0, 0, 0, 0 };
         int bytesPerSecond;
         long held;
+        long moved;
         bool recording;
 
         public Unit()
@@ -47,10 +48,10 @@ namespace LabSat2Usb
 
         public int PeakBufferLevel { get; private set; }
 
-        /// <summary>Bytes the unit's sample buffer holds: 0.25 s at the current rate.</summary>
+        /// <summary>Bytes the unit's sample buffer holds: 2 s at the current rate.</summary>
         int Capacity
         {
-            get { return Math.Max(bytesPerSecond / 4, 1); }
+            get { return Math.Max(bytesPerSecond * 2, 1); }
         }
 
         /// <summary>How full the unit's sample buffer is, in percent.</summary>
@@ -103,6 +104,7 @@ namespace LabSat2Usb
                 recording = record;
                 bytesPerSecond = rate;
                 held = 0;
+                moved = 0;
                 PeakBufferLevel = 0;
                 clock.Restart();
             }
@@ -167,14 +169,15 @@ namespace LabSat2Usb
         /// <summary>Moves the samples that the elapsed time accounts for.</summary>
         void Advance()
         {
-            var moved = clock.ElapsedTicks * bytesPerSecond / Stopwatch.Frequency;
-            clock.Restart();
+            var due = (long)(clock.Elapsed.TotalSeconds * bytesPerSecond);
+            var step = due - moved;
+            moved = due;
             if (Paused)
             {
                 return;
             }
 
-            held = recording ? Math.Min(Capacity, held + moved) : Math.Max(0, held - moved);
+            held = recording ? Math.Min(Capacity, held + step) : Math.Max(0, held - step);
             Peak();
         }
 

@@ -75,7 +75,7 @@ namespace LabSat.Tests
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             var recent = new RecentScenarios();
-            File.Delete(recent.Path);
+            var kept = File.Exists(recent.Path) ? File.ReadAllBytes(recent.Path) : null;
             try
             {
                 var files = Enumerable.Range(0, 12).Select(i => Path.Combine(folder, i + ".ls2")).ToList();
@@ -93,6 +93,11 @@ namespace LabSat.Tests
             finally
             {
                 File.Delete(recent.Path);
+                if (kept != null)
+                {
+                    File.WriteAllBytes(recent.Path, kept);
+                }
+
                 Directory.Delete(folder, true);
             }
         }

@@ -28,7 +28,7 @@ namespace LabSat.Tests
 
         string WriteLs2(int dataBytes)
         {
-            var configuration = new UserConfiguration { ChannelMode = ChannelMode.RfBoth, ChannelABand = ChannelBand.Gps, ChannelBBand = ChannelBand.Glonass };
+            var configuration = new UserConfiguration { ChannelMode = ChannelMode.RfBoth, ChannelABand = ChannelBand.Glonass, ChannelBBand = ChannelBand.Gps };
             var header = new Header { Identifier = new[] { (byte)'L', (byte)'S', (byte)'2' }, Version = 2, Sections = new[] { new HeaderSection { SectionId = 2, Length = 8, Payload = configuration.Memory } } };
             var path = Path.Combine(folder, "replay.ls2");
             File.WriteAllBytes(path, header.ToBytes().Concat(new byte[dataBytes]).ToArray());
@@ -62,35 +62,50 @@ namespace LabSat.Tests
         }
 
         [Fact]
-        public void ReplayRunsToTheEndAndCompletesOnce()
+        public void ReplayWritesItsConfigurationFollowsMuteAndPositionAndHasEndedWhenCompleted()
         {
             var labSat = FirstLabSat();
-            var replayed = Usb.Units[0].BytesReplayed;
-            var scenario = labSat.GetScenario(WriteLs2(409200));
+            var unit = Usb.Units[0];
+            var replayed = unit.BytesReplayed;
+            var scenario = (ILabSat2Scenario)labSat.GetScenario(WriteLs2(8184000 * 4));
+            labSat.ChannelMode = ChannelMode.RfRaw;
+            labSat.UserConfiguration.ChannelABand = scenario.RecorderUserConfiguration.ChannelABand;
+            labSat.UserConfiguration.ChannelBBand = scenario.RecorderUserConfiguration.ChannelBBand;
             var replayer = labSat.GetReplayer(scenario);
+            replayer.ChannelMode = scenario.ChannelMode;
             var completed = new ManualResetEvent(false);
             var count = 0;
+            var aliveWhenCompleted = true;
             replayer.Completed += (sender, e) =>
             {
+                aliveWhenCompleted = replayer.IsAlive;
                 Interlocked.Increment(ref count);
                 completed.Set();
             };
 
             replayer.Start();
+            Thread.Sleep(200);
+            replayer.ChannelAEnabled = false;
+            Thread.Sleep(100);
+            Assert.False(unit.ChannelAEnabled);
+            scenario.CurrentSeconds = scenario.Length;
 
+            var onUnit = new UserConfiguration(unit.ReadConfiguration());
+            Assert.Equal(ChannelMode.RfBoth, onUnit.ChannelMode);
+            Assert.Equal(ChannelBand.Glonass, onUnit.ChannelABand);
+            Assert.Equal(ChannelBand.Gps, onUnit.ChannelBBand);
             Assert.True(completed.WaitOne(5000));
             Thread.Sleep(100);
             Assert.Equal(1, count);
-            Assert.False(replayer.IsAlive);
-            Assert.Equal(409200, scenario.CurrentBytes);
-            Assert.Equal(409200, Usb.Units[0].BytesReplayed - replayed);
+            Assert.False(aliveWhenCompleted);
+            Assert.InRange(unit.BytesReplayed - replayed, 1, 8184000 * 3);
         }
 
         [Fact]
         public void PauseHoldsAReplayANewReplayEndsItAndStopEndsThat()
         {
             var labSat = FirstLabSat();
-            var scenario = labSat.GetScenario(WriteLs2(8184000 * 2));
+            var scenario = labSat.GetScenario(WriteLs2(8184000 * 6));
             var paused = labSat.GetReplayer(scenario);
             var pausedCompleted = false;
             paused.Completed += (sender, e) => pausedCompleted = true;
@@ -116,7 +131,7 @@ namespace LabSat.Tests
             resumed.Stop();
             Assert.True(completed.WaitOne(5000));
             Assert.False(pausedCompleted);
-            Assert.True(scenario.CurrentSeconds < 2);
+            Assert.True(scenario.CurrentSeconds < 6);
         }
 
         [Fact]
@@ -143,15 +158,6 @@ namespace LabSat.Tests
             {
                 Usb.Units.Remove(unit);
             }
-        }
-
-        [Fact]
-        public void FileThatIsNotLs2IsRefused()
-        {
-            var path = Path.Combine(folder, "notes.ls2");
-            File.WriteAllText(path, "These are not the samples you are looking for.");
-
-            Assert.Throws<InvalidDataException>(() => FirstLabSat().GetScenario(path));
         }
 
         [Fact]

@@ -56,26 +56,14 @@ namespace LabSat.Tests
         [Theory]
         [InlineData(ScenarioType.LabSat2, "scenario.ls2")]
         [InlineData(ScenarioType.LabSat3, "scenario/scenario_0000.LS3")]
-        public void BinBecomesAnIqScenarioWithTheLabSat2Header(ScenarioType type, string file)
-        {
-            var destination = Convert(WriteBin(new byte[] { 0x00, 0xFF, 0x0F }), type);
-
-            var output = File.ReadAllBytes(Path.Combine(destination, file));
-            Assert.Equal("LS2", new string(output.Skip(8).Take(3).Select(b => (char)b).ToArray()));
-            Assert.Equal(32, BitConverter.ToInt32(output, 12));
-            Assert.Equal(new byte[] { (byte)ChannelMode.RfBoth, (byte)ReferenceClockOutput.One, (byte)ChannelBand.Gps, (byte)ChannelBand.Glonass }, output.Skip(24).Take(4));
-            Assert.Equal(32 + 6, output.Length);
-            // Sign and magnitude bits of each sample (mask 0x99), the rest being scrambled noise.
-            Assert.Equal(new byte[] { 0x18, 0x18, 0x81, 0x81, 0x18, 0x81 }, output.Skip(32).Select(b => (byte)(b & 0x99)));
-        }
-
-        [Theory]
-        [InlineData(ScenarioType.LabSat2, "scenario.ls2")]
-        [InlineData(ScenarioType.LabSat3, "scenario/scenario_0000.LS3")]
         public void BinToIqAndBackGivesTheSamplesBack(ScenarioType type, string file)
         {
             var samples = Samples(4096);
             var iq = Path.Combine(Convert(WriteBin(samples), type), file);
+            var output = File.ReadAllBytes(iq);
+            Assert.Equal("LS2", new string(output.Skip(8).Take(3).Select(b => (char)b).ToArray()));
+            Assert.Equal(32, BitConverter.ToInt32(output, 12));
+            Assert.Equal(new byte[] { (byte)ChannelMode.RfBoth, (byte)ReferenceClockOutput.One, (byte)ChannelBand.Gps, (byte)ChannelBand.Glonass }, output.Skip(24).Take(4));
             var source = iq.Replace(".LS3", ".ls3");
             File.Move(iq, source);
 

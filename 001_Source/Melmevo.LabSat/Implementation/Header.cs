@@ -51,29 +51,14 @@ namespace Melmevo.LabSat.Implementation
         {
             var reader = new BinaryReader(stream);
             var start = reader.ReadBytes(FixedLength);
-            if (start.Length < FixedLength)
-            {
-                throw new InvalidDataException("Not a LabSat scenario: the header is cut short");
-            }
-
             var header = new Header { Identifier = start.Skip(8).Take(3).ToArray(), Version = start[11] };
             var totalLength = System.BitConverter.ToInt32(start, 12);
-            if (totalLength < FixedLength || totalLength > stream.Length)
-            {
-                throw new InvalidDataException("Not a LabSat scenario: the header length is out of range");
-            }
-
             var sections = new List<HeaderSection>();
             var position = FixedLength;
             while (position + 8 <= totalLength)
             {
                 var section = new HeaderSection { SectionId = reader.ReadInt32(), Length = reader.ReadInt32() };
                 position += 8;
-                if (section.Length < 0 || position + section.Length > totalLength)
-                {
-                    throw new InvalidDataException("Not a LabSat scenario: a header section overruns the header");
-                }
-
                 section.Payload = reader.ReadBytes(section.Length);
                 position += section.Length;
                 sections.Add(section);

@@ -18,6 +18,7 @@ namespace Melmevo.LabSat.Implementation
         volatile bool stopping;
         volatile bool superseded;
         volatile bool paused;
+        volatile bool alive;
 
         public LabSat2Action(LabSat2 labSat, Unit unit, LabSat2Scenario scenario, LabSatMode mode)
         {
@@ -34,7 +35,7 @@ namespace Melmevo.LabSat.Implementation
 
         public bool IsAlive
         {
-            get { return thread != null && thread.IsAlive; }
+            get { return alive; }
         }
 
         public bool Paused
@@ -75,6 +76,7 @@ namespace Melmevo.LabSat.Implementation
 
             stopping = false;
             paused = false;
+            alive = true;
             thread = new Thread(Run) { IsBackground = true, Name = "LabSat " + Mode };
             thread.Start();
         }
@@ -116,6 +118,7 @@ namespace Melmevo.LabSat.Implementation
                 scenario.Close();
             }
 
+            alive = false;
             var completed = Completed;
             if (!superseded && completed != null)
             {
@@ -125,17 +128,27 @@ namespace Melmevo.LabSat.Implementation
 
         void Replay()
         {
+            var position = scenario.CurrentBytes;
             var stream = scenario.OpenForReplay();
             var buffer = new byte[ChunkSize];
-            unit.ChannelAEnabled = ChannelAEnabled;
-            unit.ChannelBEnabled = ChannelBEnabled;
+            labSat.ChannelMode = ChannelMode;
+            labSat.UserConfiguration.Save();
             unit.Begin(false, LabSat2Scenario.BytesPerSecond(ChannelMode));
             while (!stopping)
             {
+                unit.ChannelAEnabled = ChannelAEnabled;
+                unit.ChannelBEnabled = ChannelBEnabled;
                 if (paused)
                 {
                     Thread.Sleep(10);
                     continue;
+                }
+
+                if (scenario.CurrentBytes != position)
+                {
+                    // the position was moved: go on from there
+                    position = scenario.CurrentBytes;
+                    stream = scenario.OpenForReplay();
                 }
 
                 var count = stream.Read(buffer, 0, buffer.Length);
@@ -146,7 +159,10 @@ namespace Melmevo.LabSat.Implementation
                 }
 
                 unit.Write(buffer, 0, count);
-                scenario.CurrentBytes += count;
+                if (scenario.Advance(position, count))
+                {
+                    position += count;
+                }
             }
         }
 

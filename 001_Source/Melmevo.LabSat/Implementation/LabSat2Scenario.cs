@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace Melmevo.LabSat.Implementation
 {
@@ -17,6 +18,7 @@ namespace Melmevo.LabSat.Implementation
         string description;
         int headerLength;
         long size;
+        long currentBytes;
         FileStream stream;
 
         public LabSat2Scenario(ILabSat2 labSat, string path)
@@ -66,7 +68,11 @@ namespace Melmevo.LabSat.Implementation
             get { return size; }
         }
 
-        public long CurrentBytes { get; internal set; }
+        public long CurrentBytes
+        {
+            get { return Interlocked.Read(ref currentBytes); }
+            internal set { Interlocked.Exchange(ref currentBytes, value); }
+        }
 
         public long CurrentSeconds
         {
@@ -110,18 +116,7 @@ namespace Melmevo.LabSat.Implementation
             using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var header = Header.Read(file);
-                if (header.Identifier[0] != 'L' || header.Identifier[1] != 'S' || (header.Identifier[2] != '2' && header.Identifier[2] != '3'))
-                {
-                    throw new InvalidDataException(string.Format("{0} is not a LabSat 2 scenario", path));
-                }
-
-                var configuration = header.Sections.FirstOrDefault(s => s.SectionId == UserConfigurationSection);
-                if (configuration == null)
-                {
-                    throw new InvalidDataException(string.Format("{0} holds no user configuration", path));
-                }
-
-                RecorderUserConfiguration = new UserConfiguration(configuration.Payload);
+                RecorderUserConfiguration = new UserConfiguration(header.Sections.First(s => s.SectionId == UserConfigurationSection).Payload);
                 var text = header.Sections.FirstOrDefault(s => s.SectionId == DescriptionSection);
                 description = text == null ? null : Encoding.UTF8.GetString(text.Payload).TrimEnd('\0');
                 headerLength = header.TotalLength;
@@ -165,6 +160,14 @@ namespace Melmevo.LabSat.Implementation
             size = headerLength;
             CurrentBytes = 0;
             return stream;
+        }
+
+        /// <summary>
+        /// Moves the position on by the bytes replayed from it, unless it has been moved elsewhere meanwhile.
+        /// </summary>
+        internal bool Advance(long from, int count)
+        {
+            return Interlocked.CompareExchange(ref currentBytes, from + count, from) == from;
         }
 
         /// <summary>

@@ -186,7 +186,7 @@ namespace Melmevo.LabSat.ViewModels
 
             set
             {
-                if (ShellViewModel.CurrentLabSat.Version > 1)
+                if (ShellViewModel.CurrentLabSat != null && ShellViewModel.CurrentLabSat.Version > 1)
                 {
                     base.Buffer = 100 - value;
                 }
