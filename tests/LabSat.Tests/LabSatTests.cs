@@ -67,7 +67,7 @@ namespace LabSat.Tests
             var labSat = FirstLabSat();
             var unit = Usb.Units[0];
             var replayed = unit.BytesReplayed;
-            var scenario = (ILabSat2Scenario)labSat.GetScenario(WriteLs2(8184000 * 4));
+            var scenario = (ILabSat2Scenario)labSat.GetScenario(WriteLs2(8184000 * 6));
             labSat.ChannelMode = ChannelMode.RfRaw;
             labSat.UserConfiguration.ChannelABand = scenario.RecorderUserConfiguration.ChannelABand;
             labSat.UserConfiguration.ChannelBBand = scenario.RecorderUserConfiguration.ChannelBBand;
@@ -98,7 +98,7 @@ namespace LabSat.Tests
             Thread.Sleep(100);
             Assert.Equal(1, count);
             Assert.False(aliveWhenCompleted);
-            Assert.InRange(unit.BytesReplayed - replayed, 1, 8184000 * 3);
+            Assert.InRange(unit.BytesReplayed - replayed, 1, 8184000 * 4);
         }
 
         [Fact]
