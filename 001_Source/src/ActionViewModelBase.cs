@@ -462,7 +462,7 @@ namespace Melmevo.LabSat.ViewModels
             NotifyOfPropertyChange(string.Empty);
             if (_timer != null)
             {
-                _timer.Change(-1,-1);
+                _timer.Dispose();
             }
             base.OnDeactivate(close);
         }

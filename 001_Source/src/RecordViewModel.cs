@@ -259,21 +259,21 @@ namespace Melmevo.LabSat.ViewModels
             {
                 BufferOverflow = ShellViewModel.CurrentLabSat.PeakBufferLevel > 250;
 
-                if (bufferLevel > 75 && Logger.IsWarnEnabled)
-                {
-                    Logger.Warn("Buffer level = {0}%", bufferLevel);
-                }
-                else if (bufferLevel > 50 && Logger.IsInfoEnabled)
-                {
-                    Logger.Info("Buffer level = {0}%", bufferLevel);
-                }
-                else if (bufferLevel == 100)
+                if (bufferLevel == 100)
                 {
                     BufferOverflow = true;
                     if (Logger.IsErrorEnabled)
                     {
                         Logger.Error("Buffer level = {0}%", bufferLevel);
                     }
+                }
+                else if (bufferLevel > 75 && Logger.IsWarnEnabled)
+                {
+                    Logger.Warn("Buffer level = {0}%", bufferLevel);
+                }
+                else if (bufferLevel > 50 && Logger.IsInfoEnabled)
+                {
+                    Logger.Info("Buffer level = {0}%", bufferLevel);
                 }
             }
             else

@@ -103,6 +103,11 @@ namespace Melmevo.LabSat.ViewModels
 
                 if (this.AvailableLabSats.Aggregate(false, (current, ls) => current || !ls.Powered))
                 {
+                    if (this._powerTimer != null)
+                    {
+                        this._powerTimer.Dispose();
+                    }
+
                     this._powerTimer = new Timer(this.PowerTimerTick, null, PowerTimerPeriod, PowerTimerPeriod);
                 }
             }
@@ -165,6 +170,11 @@ namespace Melmevo.LabSat.ViewModels
                 this.RefreshRequired = false;
                 if (this.AvailableLabSats.Aggregate(false, (current, ls) => current || !ls.Powered))
                 {
+                    if (this._powerTimer != null)
+                    {
+                        this._powerTimer.Dispose();
+                    }
+
                     this._powerTimer = new Timer(this.PowerTimerTick, null, PowerTimerPeriod, PowerTimerPeriod);
                 }
             }
@@ -265,17 +275,23 @@ namespace Melmevo.LabSat.ViewModels
                     this._powerTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
 
-                foreach (var ls in this.AvailableLabSats)
+                var labSats = this.AvailableLabSats.ToList(); // a refresh may refill the list meanwhile
+                foreach (var ls in labSats)
                 {
                     ls.ReInit();
                 }
 
                 // detect if any LabSats have been switched on
-                if (this.AvailableLabSats.Aggregate(false, (current, ls) => current || ls.Powered))
+                if (labSats.Aggregate(false, (current, ls) => current || ls.Powered))
                 {
                     // set the current LabSat to the powered one...
-                    this.CurrentLabSat = this._availableLabSats.Where(ls => ls.Powered)
+                    this.CurrentLabSat = labSats.Where(ls => ls.Powered)
                         .FirstOrDefault();
+                    if (this._powerTimer != null)
+                    {
+                        this._powerTimer.Dispose();
+                    }
+
                     this._powerTimer = null;
                     return;
                 }

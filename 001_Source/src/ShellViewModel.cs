@@ -327,7 +327,7 @@ namespace Melmevo.LabSat.ViewModels
 
                     var scenarioPath = sb.ToString().TrimEnd();
                     if (!string.IsNullOrEmpty(scenarioPath) && File.Exists(scenarioPath) &&
-                        this.CurrentLabSat.AcceptedFileExtensions.Contains(scenarioPath.Substring(scenarioPath.LastIndexOf('.'))))
+                        this.CurrentLabSat.AcceptedFileExtensions.Contains(Path.GetExtension(scenarioPath)))
                     {
                         this.ReplayViewModel.CurrentScenarioPath = scenarioPath;
                         this.ReplayViewModel.Repeat = repeat;

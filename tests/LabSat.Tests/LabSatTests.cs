@@ -102,7 +102,7 @@ namespace LabSat.Tests
         }
 
         [Fact]
-        public void PauseHoldsAReplayANewReplayEndsItAndStopEndsThat()
+        public void PauseHoldsAReplayPauseAgainResumesItANewReplayEndsItAndStopEndsThat()
         {
             var labSat = FirstLabSat();
             var scenario = labSat.GetScenario(WriteLs2(8184000 * 6));
@@ -119,6 +119,12 @@ namespace LabSat.Tests
             Assert.True(paused.IsAlive);
             Assert.True(paused.Paused);
             Assert.Equal(position, scenario.CurrentBytes);
+
+            paused.Pause();
+            Thread.Sleep(200);
+            Assert.False(paused.Paused);
+            Assert.True(scenario.CurrentBytes > position);
+            position = scenario.CurrentBytes;
 
             var resumed = labSat.GetReplayer(scenario);
             var completed = new ManualResetEvent(false);

@@ -1,8 +1,10 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Melmevo.LabSat;
 using Melmevo.LabSat.Implementation;
+using Melmevo.LabSatScenarioConverter.Models;
 using Melmevo.LabSatScenarioConverter.ViewModels;
 using Xunit;
 
@@ -54,17 +56,19 @@ namespace LabSat.Tests
         }
 
         [Theory]
-        [InlineData(ScenarioType.LabSat2, "scenario.ls2")]
-        [InlineData(ScenarioType.LabSat3, "scenario/scenario_0000.LS3")]
-        public void BinToIqAndBackGivesTheSamplesBack(ScenarioType type, string file)
+        [InlineData(ScenarioType.LabSat2, "scenario.ls2", "scenario.ls2")]
+        [InlineData(ScenarioType.LabSat2, "scenario.ls2", "scenario.LS2")]
+        [InlineData(ScenarioType.LabSat3, "scenario/scenario_0000.LS3", "scenario/scenario_0000.ls3")]
+        public void BinToIqAndBackGivesTheSamplesBack(ScenarioType type, string file, string sourceFile)
         {
             var samples = Samples(4096);
-            var iq = Path.Combine(Convert(WriteBin(samples), type), file);
+            var destination = Convert(WriteBin(samples), type);
+            var iq = Path.Combine(destination, file);
             var output = File.ReadAllBytes(iq);
             Assert.Equal("LS2", new string(output.Skip(8).Take(3).Select(b => (char)b).ToArray()));
             Assert.Equal(32, BitConverter.ToInt32(output, 12));
             Assert.Equal(new byte[] { (byte)ChannelMode.RfBoth, (byte)ReferenceClockOutput.One, (byte)ChannelBand.Gps, (byte)ChannelBand.Glonass }, output.Skip(24).Take(4));
-            var source = iq.Replace(".LS3", ".ls3");
+            var source = Path.Combine(destination, sourceFile);
             File.Move(iq, source);
 
             var bin = File.ReadAllBytes(Path.Combine(Convert(source, ScenarioType.LabSat1), Path.GetFileNameWithoutExtension(source) + ".bin"));
@@ -72,6 +76,20 @@ namespace LabSat.Tests
             // The 32-byte header is read as 16 samples ahead of the data.
             Assert.Equal(16 + samples.Length, bin.Length);
             Assert.Equal(samples, bin.Skip(16));
+        }
+
+        [Fact]
+        public void CancelledLs2ToLs3StopsAfterTheBlockInHand()
+        {
+            var ls2 = WriteLs2(ChannelMode.RfBoth, ChannelBand.Gps, ChannelBand.Glonass, new byte[104857600]);
+            var worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+            worker.CancelAsync();
+            var e = new DoWorkEventArgs(null);
+
+            new Ls2ToLs3Converter(ls2, ScenarioType.LabSat3, folder, worker, e).Convert();
+
+            Assert.True(e.Cancel);
+            Assert.Equal(104857600, new FileInfo(Path.Combine(folder, "recorded", "recorded_0000.LS3")).Length);
         }
 
         [Theory]

@@ -86,9 +86,12 @@ namespace Melmevo.LabSat.Implementation
             stopping = true;
         }
 
+        /// <summary>
+        /// Pauses the action, or resumes it when it is paused.
+        /// </summary>
         public void Pause()
         {
-            paused = true;
+            paused = !paused;
         }
 
         void Run()

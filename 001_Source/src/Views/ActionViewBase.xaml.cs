@@ -64,6 +64,11 @@ namespace Melmevo.LabSat.Views
         private void ViewModelDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             var viewModel = this.DataContext as ActionViewModelBase;
+            var oldViewModel = e.OldValue as ActionViewModelBase;
+            if (oldViewModel != null)
+            {
+                oldViewModel.BufferHistoryData.CollectionChanged -= this.BufferHistoryCollectionChanged;
+            }
 
             if (viewModel == null)
             {

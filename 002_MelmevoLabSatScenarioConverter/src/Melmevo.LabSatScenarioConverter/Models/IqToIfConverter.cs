@@ -188,7 +188,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
 
         string[] GetPaths()
         {
-            if (SourcePath.EndsWith(".ls2"))
+            if (SourcePath.EndsWith(".ls2", StringComparison.OrdinalIgnoreCase))
             {
                 return new[]{SourcePath};
             }

@@ -84,6 +84,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
                         ls3File.Write(data, 0, bytesRead);
                         soFar += bytesRead;
                         previousPercent = ReportProgress(soFar, totalLength, previousPercent);
+                        if (DoWorkEventArgs != null && DoWorkEventArgs.Cancel) return;
                         if (bytesRead < OneHundredMegabytes - headerLength)
                         {
                             return; //last read
@@ -95,6 +96,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
                             ls3File.Write(data, 0, bytesRead);
                             soFar += bytesRead;
                             previousPercent = ReportProgress(soFar, totalLength, previousPercent);
+                            if (DoWorkEventArgs != null && DoWorkEventArgs.Cancel) return;
                             if (bytesRead < OneHundredMegabytes)
                             {
                                 return; //last read
@@ -105,6 +107,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
                         ls3File.Write(data, 0, bytesRead);
                         soFar += bytesRead;
                         previousPercent = ReportProgress(soFar, totalLength, previousPercent);
+                        if (DoWorkEventArgs != null && DoWorkEventArgs.Cancel) return;
                         if (bytesRead < TwentyFourMegabytes)
                         {
                             return; //last read

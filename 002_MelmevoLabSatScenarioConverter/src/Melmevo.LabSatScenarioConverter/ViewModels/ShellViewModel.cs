@@ -110,6 +110,10 @@ namespace Melmevo.LabSatScenarioConverter.ViewModels
                 finally
                 {
                     ended.Set();
+                    if (!wait)
+                    {
+                        ended.Dispose();
+                    }
                 }
             };
             worker.ProgressChanged += (sender, e) => Progress = e.ProgressPercentage;
@@ -127,6 +131,7 @@ namespace Melmevo.LabSatScenarioConverter.ViewModels
             if (wait)
             {
                 ended.WaitOne();
+                ended.Dispose();
             }
         }
 

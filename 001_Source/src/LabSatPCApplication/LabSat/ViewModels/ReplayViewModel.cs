@@ -47,6 +47,10 @@ namespace Melmevo.LabSat.ViewModels
 
         private RepeatTimesType repeatMode;
 
+        private IScenario requestedScenario;
+
+        private readonly object scenarioLock = new object();
+
         private int repeatTimes;
 
         private long selectionEnd;
@@ -298,11 +302,18 @@ namespace Melmevo.LabSat.ViewModels
             {
                 ShellViewModel.IsBusy = true;
                 _currentScenario = value; // read at once by Start, before the work below has run
+                requestedScenario = value;
                 ThreadPool.QueueUserWorkItem(
                     obj =>
                     {
+                        Monitor.Enter(scenarioLock); // one scenario's work at a time
                         try
                         {
+                            if (value != requestedScenario)
+                            {
+                                return; // a newer scenario was set: its own work follows
+                            }
+
                             base.CurrentScenario = value;
                             SelectionStart = 0;
                             SelectionEnd = _currentScenario == null ? 0 : _currentScenario.Length;
@@ -362,7 +373,12 @@ namespace Melmevo.LabSat.ViewModels
                         }
                         finally
                         {
-                            ShellViewModel.IsBusy = false;
+                            if (value == requestedScenario)
+                            {
+                                ShellViewModel.IsBusy = false;
+                            }
+
+                            Monitor.Exit(scenarioLock);
                         }
                     });
             }
@@ -379,9 +395,9 @@ namespace Melmevo.LabSat.ViewModels
             {
                 if (value != _currentScenarioPath)
                 {
-                    if (string.IsNullOrEmpty(CurrentScenarioPath)
+                    if (string.IsNullOrEmpty(value)
                         || (ShellViewModel != null && ShellViewModel.CurrentLabSat != null
-                            && ShellViewModel.CurrentLabSat.AcceptedFileExtensions.Contains(Path.GetExtension(CurrentScenarioPath))))
+                            && ShellViewModel.CurrentLabSat.AcceptedFileExtensions.Contains(Path.GetExtension(value))))
                     {
                         if (!string.IsNullOrEmpty(value))
                         {
@@ -965,7 +981,8 @@ namespace Melmevo.LabSat.ViewModels
             }
             catch (Exception e)
             {
-                Logger.InfoException("Starting scenario failed", e);
+                Logger.ErrorException("Starting scenario failed", e);
+                MessageBox.Show(string.Format("Could not start scenario: {0}", e.Message));
             }
         }
 
@@ -1016,21 +1033,21 @@ namespace Melmevo.LabSat.ViewModels
             if (ShellViewModel.CurrentLabSat.Version == 1)
             {
                 BufferOverflow = ShellViewModel.CurrentLabSat.PeakBufferLevel > 250;
-                if (bufferLevel > 75 && Logger.IsWarnEnabled)
-                {
-                    Logger.Warn("Buffer level = {0}%", bufferLevel);
-                }
-                else if (bufferLevel > 50 && Logger.IsInfoEnabled)
-                {
-                    Logger.Info("Buffer level = {0}%", bufferLevel);
-                }
-                else if (bufferLevel == 100)
+                if (bufferLevel == 100)
                 {
                     BufferOverflow = true;
                     if (Logger.IsErrorEnabled)
                     {
                         Logger.Error("Buffer level = {0}%", bufferLevel);
                     }
+                }
+                else if (bufferLevel > 75 && Logger.IsWarnEnabled)
+                {
+                    Logger.Warn("Buffer level = {0}%", bufferLevel);
+                }
+                else if (bufferLevel > 50 && Logger.IsInfoEnabled)
+                {
+                    Logger.Info("Buffer level = {0}%", bufferLevel);
                 }
             }
             else
@@ -1151,7 +1168,7 @@ namespace Melmevo.LabSat.ViewModels
                     Scenarios.Clear();
                 }
 
-                Scenarios.AddRange(mru.Files.Where(f => !string.IsNullOrEmpty(f.path) && ShellViewModel.CurrentLabSat.AcceptedFileExtensions.Contains(f.path.ToLower().Substring(f.path.LastIndexOf('.')))).Select(f => f.path));
+                Scenarios.AddRange(mru.Files.Where(f => !string.IsNullOrEmpty(f.path) && ShellViewModel.CurrentLabSat.AcceptedFileExtensions.Contains(Path.GetExtension(f.path).ToLower())).Select(f => f.path));
             }
         }
         private bool settingSelectionStart;
