@@ -10,7 +10,7 @@ namespace Melmevo.LabSat
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
 
             if(value is ILabSat) {
                 var labSat = (ILabSat) value;
@@ -56,7 +56,7 @@ namespace Melmevo.LabSat
     public class SecondsTimeSpanConverter : IValueConverter {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
             if (value is int || value is long || value is double) {
-                return TimeSpan.FromSeconds((double)System.Convert.ToDouble(value));
+                return TimeSpan.FromSeconds(System.Convert.ToDouble(value));
             } else if (value is TimeSpan) {
                 return ((TimeSpan)value).TotalSeconds;
             }

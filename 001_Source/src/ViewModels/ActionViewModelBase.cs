@@ -219,13 +219,11 @@ namespace Melmevo.LabSat.ViewModels
                 long size = CurrentScenario == null ? 0 : CurrentScenario.Size;
                 if (size >= 1073741824)
                 {
-                    decimal size2 = Decimal.Divide(size, 1073741824);
-                    return string.Format("{0:##.00} GB", size2);
+                    return string.Format("{0:##.00} GB", Decimal.Divide(size, 1073741824));
                 }
                 if (size >= 1048576)
                 {
-                    decimal size2 = Decimal.Divide(size, 1048576);
-                    return string.Format("{0:###} MB", size2);
+                    return string.Format("{0:###} MB", Decimal.Divide(size, 1048576));
                 }
                 return "-";
             }

@@ -22,7 +22,7 @@ namespace Melmevo.LabSat.Views
     {
         private TChart _bufferHistory;
      
-        public void InitialiseActionView(Steema.TeeChart.WPF.TChart bufferHistory)
+        public void InitialiseActionView(TChart bufferHistory)
         {
             this._bufferHistory = bufferHistory;
             this.InitChart(bufferHistory);
@@ -39,7 +39,7 @@ namespace Melmevo.LabSat.Views
             this.DataContextChanged += this.ViewModelDataContextChanged;
         }
 
-        protected void InitChart(Steema.TeeChart.WPF.TChart chart)
+        protected void InitChart(TChart chart)
         {
             chart.FontFamily = this.FontFamily;
             chart.FontSize = this.FontSize;
