@@ -19,7 +19,7 @@ namespace Melmevo.LabSatScenarioConverter
             {
                 // check for -q and /q as command line parameters
                 var source = args.Skip(1)
-                                 .SkipWhile(a => commandLineArguments.Contains(a.ToUpperInvariant()))
+                                 .SkipWhile(a => QuietArguments.Contains(a.ToUpperInvariant()))
                                  .FirstOrDefault();
 
                 if (!File.Exists(source))
@@ -55,6 +55,6 @@ namespace Melmevo.LabSatScenarioConverter
             base.OnStartup(sender, e);
         }
 
-        static readonly string[] commandLineArguments = new[] { "-Q", "/Q" };
+        static readonly string[] QuietArguments = new[] { "-Q", "/Q" };
     }
 }

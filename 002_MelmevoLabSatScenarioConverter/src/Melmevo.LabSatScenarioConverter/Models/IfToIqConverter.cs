@@ -58,7 +58,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
         };
 
         readonly int scrambleFactor;
-        readonly LinearShift sr;
+        readonly LinearShift shiftRegister;
         uint scrambleCount;
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
         {
             scrambleCount = 0;
             scrambleFactor = 1;
-            sr = new LinearShift(0x481);
+            shiftRegister = new LinearShift(0x481);
         }
 
         /// <summary>
@@ -192,12 +192,12 @@ namespace Melmevo.LabSatScenarioConverter.Models
                 ++scrambleCount;
                 if (scrambleFactor <= scrambleCount)
                 {
-                    sr.Shift();
-                    sr.Shift();
+                    shiftRegister.Shift();
+                    shiftRegister.Shift();
                     scrambleCount = 0;
                 }
 
-                uint state = sr.State();
+                uint state = shiftRegister.State();
                 if ((state & 0x02) > 0)
                 {
                     result ^= 0x0044;
@@ -210,10 +210,10 @@ namespace Melmevo.LabSatScenarioConverter.Models
                 ++scrambleCount;
                 if (scrambleFactor <= scrambleCount)
                 {
-                    sr.Shift();
-                    sr.Shift();
+                    shiftRegister.Shift();
+                    shiftRegister.Shift();
                     scrambleCount = 0;
-                    state = sr.State();
+                    state = shiftRegister.State();
                 }
 
                 if ((state & 0x02) > 0)

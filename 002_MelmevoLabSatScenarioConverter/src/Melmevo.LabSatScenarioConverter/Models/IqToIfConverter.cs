@@ -170,7 +170,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
                             }
 
                             sampleValue ^= 0x1818; // invert I & Q sign
-                            byte o = (byte)(
+                            byte outputByte = (byte)(
                                 ((sampleValue & 0x0001) << 7)
                                 | ((sampleValue & 0x0008) << 3)
                                 | ((sampleValue & 0x0010) << 1)
@@ -179,7 +179,7 @@ namespace Melmevo.LabSatScenarioConverter.Models
                                 | ((sampleValue & 0x0800) >> 9)
                                 | ((sampleValue & 0x1000) >> 11)
                                 | ((sampleValue & 0x8000) >> 15));
-                            destination.WriteByte(o);
+                            destination.WriteByte(outputByte);
                         } while (true);
                     }
                 }
